@@ -522,7 +522,7 @@ namespace ObeliskServer
             if (falcon != null)
                 data[4] = (byte)falcon.ErrorMessage;
             else
-                data[4] = (byte)FalconErrorMessages.AssemblyNotLoaded;
+                data[4] = (byte)FalconErrorMessages.CouldNotLoadFalconAssembly;
 
             return data;
         }

@@ -92,7 +92,7 @@ namespace ObeliskServer
             {
                 // One retry is passed to the property access. Longer retries are handled by the
                 // state machine itself.
-                this.AppMain.falconApi.OpenPropertyConnectionless(DotNetUtilities.Helpers.EibHelper.UShortToAdressString(this.obeliskData.physicalAdress), 1);                
+                AppMain.falconApi.OpenPropertyConnectionless(DotNetUtilities.Helpers.EibHelper.UShortToAdressString(this.obeliskData.physicalAdress), 1);                
                 this.errorCode = ErrorCodesRead.None;
                 this.Set(BEGIN);
                 this.Start();
@@ -632,7 +632,7 @@ namespace ObeliskServer
                 case CLOSE_ACCESS:
                     // Every ending path, successful or not, passes through here, so the property
                     // access is always released before STOPPED.
-                    this.AppMain.falconApi.ClosePropertyAccess();
+                    AppMain.falconApi.ClosePropertyAccess();
                     this.Set(STOPPED);
                     return;
 
