@@ -9,12 +9,13 @@ namespace ObeliskServer.Tests
     /// </summary>
     public static class RoundTrip
     {
-        public const int NominalBytes = 11072;
+        private const int NominalBytes = 11072;
 
         /// <summary>
-        /// Writes the image, reads it back and returns what 00 01 22 answers after the header.
+        /// Writes the image, reads it back through 00 01 22 and compares the written part from
+        /// start on; what lies below start stays as the new device had it (zeros).
         /// </summary>
-        public static byte[] Run(byte flags, byte[] image)
+        public static void AssertArrives(byte flags, byte[] image, int start)
         {
             byte[] device = { 1, 1, 5 };
             using (ServerProcess server = new ServerProcess())
@@ -23,31 +24,24 @@ namespace ObeliskServer.Tests
 
                 Assert.Equal(new byte[] { 0x00, 0x02, 0x10, 0x00 }, server.Send(ServerProcess.WriteTelegram(flags, device, image)));
                 byte[] written = server.WaitUntilIdle(0x11);
-                Assert.Equal(new byte[] { 0x00, 0x06, 0x11, 0x00, 0x00 }, Head(written, 5));
+                Assert.Equal(new byte[] { 0x00, 0x06, 0x11, 0x00, 0x00 }, Part(written, 0, 5));
                 Assert.Equal(0x00, written[7]);
 
                 Assert.Equal(new byte[] { 0x00, 0x02, 0x20, 0x00 }, server.Send(ServerProcess.ReadTelegram(device)));
                 byte[] read = server.WaitUntilIdle(0x21);
-                Assert.Equal(new byte[] { 0x00, 0x06, 0x21, 0x00, 0x00 }, Head(read, 5));
+                Assert.Equal(new byte[] { 0x00, 0x06, 0x21, 0x00, 0x00 }, Part(read, 0, 5));
                 Assert.Equal(0x00, read[7]);
 
                 byte[] answer = server.Send(0x00, 0x01, 0x22);
-                Assert.Equal(new byte[] { 0x40, 0x01, 0x34 }, Head(answer, 3));
-                byte[] data = new byte[answer.Length - 3];
-                Array.Copy(answer, 3, data, 0, data.Length);
+                Assert.Equal(new byte[] { 0x40, 0x01, 0x34 }, Part(answer, 0, 3));
+                byte[] data = Part(answer, 3, answer.Length);
                 Assert.Equal(16384, data.Length);
-                return data;
+                Assert.Equal(new byte[start], Part(data, 0, start));
+                Assert.Equal(Part(image, start, NominalBytes), Part(data, start, NominalBytes));
             }
         }
 
-        public static byte[] Head(byte[] data, int count)
-        {
-            byte[] head = new byte[count];
-            Array.Copy(data, head, count);
-            return head;
-        }
-
-        public static byte[] Part(byte[] data, int start, int end)
+        private static byte[] Part(byte[] data, int start, int end)
         {
             byte[] part = new byte[end - start];
             Array.Copy(data, start, part, 0, part.Length);
@@ -110,9 +104,7 @@ namespace ObeliskServer.Tests
             byte[] image = new byte[16384];
             new Random(1).NextBytes(image);
 
-            byte[] data = RoundTrip.Run(0x00, image);
-
-            Assert.Equal(RoundTrip.Part(image, 0, RoundTrip.NominalBytes), RoundTrip.Part(data, 0, RoundTrip.NominalBytes));
+            RoundTrip.AssertArrives(0x00, image, 0);
         }
     }
 
@@ -121,11 +113,7 @@ namespace ObeliskServer.Tests
         [Fact]
         public void Optimize_EqualBlocksAndEmptySwitchingTimes_ArriveAsTheSameBytes()
         {
-            byte[] image = RoundTrip.OptimizableImage(0, false);
-
-            byte[] data = RoundTrip.Run(0x02, image);
-
-            Assert.Equal(RoundTrip.Part(image, 0, RoundTrip.NominalBytes), RoundTrip.Part(data, 0, RoundTrip.NominalBytes));
+            RoundTrip.AssertArrives(0x02, RoundTrip.OptimizableImage(0, false), 0);
         }
     }
 
@@ -134,12 +122,7 @@ namespace ObeliskServer.Tests
         [Fact]
         public void OptimizedProgramsOnly_StartsAt2816_AndArrivesUnchanged()
         {
-            byte[] image = RoundTrip.OptimizableImage(2816, true);
-
-            byte[] data = RoundTrip.Run(0x06, image);
-
-            Assert.Equal(new byte[2816], RoundTrip.Part(data, 0, 2816));
-            Assert.Equal(RoundTrip.Part(image, 2816, RoundTrip.NominalBytes), RoundTrip.Part(data, 2816, RoundTrip.NominalBytes));
+            RoundTrip.AssertArrives(0x06, RoundTrip.OptimizableImage(2816, true), 2816);
         }
     }
 }
