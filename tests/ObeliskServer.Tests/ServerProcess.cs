@@ -21,9 +21,11 @@ namespace ObeliskServer.Tests
         private readonly StringBuilder output = new StringBuilder();
         private TcpClient client;
         private NetworkStream stream;
+        private readonly bool ownHome;
 
         public ServerProcess(string logging = "false", string home = null, params string[] args)
         {
+            ownHome = home == null;
             Home = home ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "obelisk-" + Guid.NewGuid().ToString("N"))).FullName;
             Port = FreePort();
             if (args.Length == 0)
@@ -173,6 +175,10 @@ namespace ObeliskServer.Tests
             {
                 Process.Kill();
                 Process.WaitForExit(10000);
+            }
+            if (ownHome)
+            {
+                Directory.Delete(Home, true);
             }
         }
     }
