@@ -42,6 +42,35 @@ namespace ObeliskServer.Tests
         }
 
         [Fact]
+        public void TelegramInTwoPieces_IsAnsweredWhole()
+        {
+            using (ServerProcess server = new ServerProcess())
+            {
+                server.Send(0x00, 0x01, 0x00);
+                server.SendOnly(0x00, 0x01);
+                Thread.Sleep(300);
+
+                Assert.Equal(new byte[] { 0x00, 0x03, 0x02, 0x04, 0x00 }, server.Send(0x02));
+            }
+        }
+
+        [Fact]
+        public void ClientThatLeaves_IsClosed_AndTheNextClientIsAnswered()
+        {
+            using (ServerProcess server = new ServerProcess("true"))
+            {
+                server.Send(0x00, 0x01, 0x00);
+                Assert.Equal(0, server.Disconnect());
+
+                Assert.Equal(new byte[] { 0x00, 0x03, 0x00, 0x00, 0x00 }, server.Send(0x00, 0x01, 0x00));
+                server.Abort();
+                Assert.True(server.WaitForOutput("Fehler beim Empfang vom Client"));
+
+                Assert.Equal(new byte[] { 0x00, 0x03, 0x00, 0x00, 0x00 }, server.Send(0x00, 0x01, 0x00));
+            }
+        }
+
+        [Fact]
         public void End_ServerExits()
         {
             using (ServerProcess server = new ServerProcess())

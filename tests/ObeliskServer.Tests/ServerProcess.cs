@@ -71,7 +71,7 @@ namespace ObeliskServer.Tests
         }
 
         /// <summary>
-        /// Connects on first use; the server takes one client.
+        /// Connects on first use, and again after Disconnect.
         /// </summary>
         public byte[] Send(params byte[] telegram)
         {
@@ -124,6 +124,29 @@ namespace ObeliskServer.Tests
             stream.Write(telegram, 0, telegram.Length);
         }
 
+        /// <summary>
+        /// Closes the sending side and returns what the server then sends: 0 bytes once it has
+        /// closed its side too.
+        /// </summary>
+        public int Disconnect()
+        {
+            client.Client.Shutdown(SocketShutdown.Send);
+            int read = stream.Read(new byte[1], 0, 1);
+            client.Close();
+            client = null;
+            return read;
+        }
+
+        /// <summary>
+        /// Drops the connection with a reset, as a client does that dies.
+        /// </summary>
+        public void Abort()
+        {
+            client.Client.LingerState = new LingerOption(true, 0);
+            client.Client.Close();
+            client = null;
+        }
+
         private void Connect()
         {
             DateTime until = DateTime.Now.AddSeconds(60);
@@ -134,6 +157,7 @@ namespace ObeliskServer.Tests
                     client = new TcpClient();
                     client.Connect(IPAddress.Loopback, Port);
                     client.ReceiveTimeout = 30000;
+                    client.NoDelay = true;
                     stream = client.GetStream();
                     return;
                 }

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Timers;
 
 using DotNetUtilities.EventArgsClasses;
+using DotNetUtilities.Helpers;
 
 
 using ObeliskServer.Utilities;
@@ -120,10 +121,11 @@ namespace ObeliskServer.Sockets
                   if (ipAddress.AddressFamily != AddressFamily.InterNetworkV6)      // nur IPV4!!!!
                   {
                       IPEndPoint localEndPoint = new IPEndPoint(ipAddress, port);
+                      Socket listener = null;
 
                       try
                       {
-                          Socket listener = new Socket(localEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                          listener = new Socket(localEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                           
                           // Bind the socket to the local endpoint and
                           // listen for incoming connections.
@@ -137,6 +139,10 @@ namespace ObeliskServer.Sockets
                       }
                       catch (Exception e)
                       {
+                          if (listener != null)
+                          {
+                              listener.Close();
+                          }
                           foundValidBind = false;
                           continue;
                       }
@@ -162,6 +168,9 @@ namespace ObeliskServer.Sockets
         {
             Socket listener = (Socket)ar.AsyncState;
             Socket handler = listener.EndAccept(ar);
+
+            // Weitere Clients annehmen, z.B. nach dem Trennen dieses Clients
+            listener.BeginAccept(AcceptCallback, listener);
 
             StateObject stateObj = new StateObject();
             stateObj.workSocket = handler;
@@ -191,6 +200,7 @@ namespace ObeliskServer.Sockets
                 return false;
 
             actualAction = ServerAction.Receiving;
+            State.bytesReceived = 0;
 
             // empfange Daten vom Client (mit Callback)
             State.workSocket.BeginReceive(State.rxBuffer, 0, StateObject.RxBufferSize,
@@ -222,17 +232,31 @@ namespace ObeliskServer.Sockets
 
                 if (bytesReceived > 0)
                 {
-                    if (bytesReceived >= state.rxBuffer[0])
-                    {
-                        state.bytesReceived = bytesReceived;
+                    state.bytesReceived += bytesReceived;
 
+                    // Telegramm vollständig (Länge im Header + 2) oder Puffer voll?
+                    if ((state.bytesReceived >= 2 && state.bytesReceived >= ConversionHelper.HiLoToInt(state.rxBuffer[0], state.rxBuffer[1]) + 2)
+                        || state.bytesReceived >= StateObject.RxBufferSize)
+                    {
                         MyEventArgsObject.FireEvent(DataReceived, this, state);
                     }
                     else
                     {
-                        StartReceiving(state);
+                        // Rest des Telegramms hinter den bereits empfangenen Bytes empfangen
+                        handler.BeginReceive(state.rxBuffer, state.bytesReceived, StateObject.RxBufferSize - state.bytesReceived,
+                            SocketFlags.None, ReadCallback, state);
                     }
                 }
+                else
+                {
+                    LogFile.LogString("Der Client hat die Verbindung getrennt", LogEntryType.Socket);
+                    Shutdown(state);
+                }
+            }
+            catch (SocketException e)
+            {
+                LogFile.LogString("Fehler beim Empfang vom Client, Verbindung wird geschlossen: " + e.Message, LogEntryType.Socket);
+                Shutdown((StateObject)ar.AsyncState);
             }
             catch (Exception e)
             {
@@ -296,6 +320,11 @@ namespace ObeliskServer.Sockets
                 // Prozess an Applikation reporten
                 MyEventArgsObject.FireEvent(DataSent, this, state);
             }
+            catch (SocketException e)
+            {
+                LogFile.LogString("Fehler beim Senden an den Client, Verbindung wird geschlossen: " + e.Message, LogEntryType.Socket);
+                Shutdown(state);
+            }
             catch (Exception e)
             {
 
@@ -325,7 +354,14 @@ namespace ObeliskServer.Sockets
             if (State == null || State.workSocket == null)
                 return false;
 
-            State.workSocket.Shutdown(SocketShutdown.Both);
+            try
+            {
+                State.workSocket.Shutdown(SocketShutdown.Both);
+            }
+            catch (Exception)
+            {
+                // Verbindung schon getrennt: trotzdem schließen
+            }
             State.workSocket.Close();
             actualStateObj = null;
             serverState = ServerStates.Disconnected;
