@@ -338,7 +338,10 @@ namespace ObeliskServer
             if (rxData.Length == 16393 && rxData[0] == 0x40 && rxData[1] == 0x07)
             {
                 if (rxData[2] != 0x10)          // Kommando prüfen!
+                {
+                    serverSocket.StartReceiving(state);
                     return;
+                }
 
                 LogFile.LogString("Obelisk-Daten schreiben an pyhsikalische Adresse " +
                     EibHelper.UShortToAdressString
@@ -350,7 +353,7 @@ namespace ObeliskServer
                 // Falcon nicht geladen?
                 byte errorReason = 0x00;
                 
-                if (!falcon.AssemblyLoaded)
+                if (falcon == null || !falcon.AssemblyLoaded)
                 {
                     LogFile.LogString("Kann nicht starten. Falcon-Assembly nicht geladen.");
                     errorReason = 0x03;
@@ -425,7 +428,10 @@ namespace ObeliskServer
             if (rxData.Length == 9 && rxData[0] == 0x00 && rxData[1] == 0x07)
             {
                 if (rxData[2] != 0x20)          // Kommando prüfen!
+                {
+                    serverSocket.StartReceiving(state);
                     return;
+                }
 
                 LogFile.LogString("Obelisk-Daten lesen von pyhsikalische Adresse " +
                     EibHelper.UShortToAdressString
@@ -437,7 +443,7 @@ namespace ObeliskServer
                 // Falcon nicht geladen?
                 byte errorReason = 0x00;
 
-                if (!falcon.AssemblyLoaded)
+                if (falcon == null || !falcon.AssemblyLoaded)
                 {
                     LogFile.LogString("Kann nicht starten. Falcon-Assembly nicht geladen.");
                     errorReason = 0x03;
@@ -487,6 +493,9 @@ namespace ObeliskServer
                 return;
             }
             #endregion Kommandos
+
+            // unbekanntes Telegramm: weiter empfangen
+            serverSocket.StartReceiving(state);
         }
 
         private void CloseObeliskServer(StateObject state)
@@ -573,7 +582,7 @@ namespace ObeliskServer
             data[1] = 0x03;
             data[2] = 0x02;
 
-            if (falcon.AssemblyLoaded)
+            if (falcon != null && falcon.AssemblyLoaded)
             {
                 string version = falcon.FalconVersion;
                 string[] versionStr = StringHelper.GetStringParts(version, '.');
