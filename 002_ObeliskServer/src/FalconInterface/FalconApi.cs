@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ObeliskServer.FalconInterface;
 using ObeliskServer.Falcon;
 using System.Threading;
+using System.Runtime.CompilerServices;
 
 namespace ObeliskServer.FalconInterface
 {
@@ -17,7 +18,7 @@ namespace ObeliskServer.FalconInterface
 
         /// <summary>
         /// Set before a background task is queued and cleared by the task in its finally block.
-        /// Begin calls use it to refuse a second concurrent operation.
+        /// Begin calls, which run one at a time, use it to refuse a second concurrent operation.
         /// </summary>
         protected bool                          asyncOpActive;
         /// <summary>
@@ -99,6 +100,7 @@ namespace ObeliskServer.FalconInterface
             BeginPropertyValueReadAsync(PropertyId, PropertyType, 1, Callback);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void BeginPropertyValueReadAsync(int PropertyId, PropertyTypes PropertyType, int Index, AsyncCallback Callback)
         {
             
@@ -154,6 +156,7 @@ namespace ObeliskServer.FalconInterface
         {
             byte[] data;
             PropertyData propData = stateInfo as  PropertyData;
+            AsyncCallback callback = asyncCallback;
 
             try
             {
@@ -178,8 +181,9 @@ namespace ObeliskServer.FalconInterface
                 asyncOpActive   = false;
             }
                 
-            // The callback is read from the shared field here, not captured at queue time.
-            asyncCallback.Invoke(new FalconAsyncResult(propData));
+            // The callback was taken from the shared field before the busy flag was cleared, so a
+            // new Begin call cannot hand this result to its own callback.
+            callback.Invoke(new FalconAsyncResult(propData));
         }
 
 
@@ -212,6 +216,7 @@ namespace ObeliskServer.FalconInterface
         {
             BeginPropertyValueWriteAsync(PropertyId, PropertyType, 1, Data, callback);
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void BeginPropertyValueWriteAsync(int PropertyId, PropertyTypes PropertyType, int Index, byte[] Data, AsyncCallback callback)
         {
             if (IsFalconInterfaceInvalid)
@@ -262,6 +267,7 @@ namespace ObeliskServer.FalconInterface
         void PropertyWriteTask(object stateInfo)
         {
             PropertyData propData   = stateInfo as PropertyData;
+            AsyncCallback callback  = asyncCallback;
 
             try
             {
@@ -278,7 +284,7 @@ namespace ObeliskServer.FalconInterface
                 asyncOpActive       = false;
             }
                 
-            asyncCallback.Invoke(new FalconAsyncResult(propData));
+            callback.Invoke(new FalconAsyncResult(propData));
         }
 
 
