@@ -340,9 +340,8 @@ namespace ObeliskServer
                     return;
 
                 case 115:
-                    // A failed read of the status here waits and re-polls without consuming a
-                    // retry, so this loop is bounded only by the device answering.
-                    this.GotoWithWaitTimer(111);
+                    // A failed read of the status here uses up a retry before it polls again.
+                    this.GotoRetryThenWithWaitTimer(111);
                     return;
 
                 case 118:
@@ -625,7 +624,7 @@ namespace ObeliskServer
                     return;
 
                 case BLOCK_ERROR:
-                    this.errorCode = ErrorCodesRead.NotAbleToEnterLanMode;
+                    this.errorCode = ErrorCodesRead.WrongDataReceived;
                     this.Set(CLOSE_ACCESS);
                     return;
 

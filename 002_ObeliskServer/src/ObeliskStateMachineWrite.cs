@@ -835,8 +835,7 @@ namespace ObeliskServer {
                     break;
                 case 310: 
                     // The 15 s limit for the clock to finish storing counts from here. A 0x10
-                    // reply loops back to state 310 and restarts the timer, so the wait has no
-                    // upper bound while the clock keeps reporting it is busy.
+                    // reply waits in state 315 and polls again, so the timer is not restarted.
                     this.timer2 = new StateMachineTimer();
                     this.IncOne();
                     break;
@@ -870,7 +869,7 @@ namespace ObeliskServer {
                           // Status: 0x10: Daten werden gerade übertragen: Alles OK
                     if (this.propData.returnData[0] == 16) {
                         this.LogIfEnabled("Daten werden gerade übertragen. Warten bis beendet.");
-                        this.Set(310);
+                        this.Set(315);
                         break;
                     }
                     // Status: 0x14: Letzter Block übertragen
@@ -1021,7 +1020,7 @@ namespace ObeliskServer {
                 case 65110:
                     this.Zero();
                     break;
-                case 100004:
+                case 10004:
                     this.IncOne();
                     break;
                 default: 
@@ -1176,7 +1175,7 @@ namespace ObeliskServer {
                         noOtherError = true; //nächsten Block -> aufhören
                     }
                     else {
-                        StartPointerCheck = this.NextSchaltzeitEmpty(ActualByteCtr);
+                        StartPointerCheck = this.ThisSchaltzeitEmpty(ActualByteCtr) ? this.NextSchaltzeitEmpty(ActualByteCtr) : -1;
                         if (StartPointerCheck < 0 || StartPointerCheck == UInt16.MaxValue) {
                             noOtherError = true; //kein freier Eintrag -> aufhören
                         }
@@ -1200,7 +1199,7 @@ namespace ObeliskServer {
                         noOtherError = true; //nächsten Block -> aufhören
                     }
                     else {
-                        StartPointerCheck = this.NextSchaltzeitEmpty(ActualByteCtr);
+                        StartPointerCheck = this.ThisSchaltzeitEmpty(ActualByteCtr) ? this.NextSchaltzeitEmpty(ActualByteCtr) : -1;
                         if (StartPointerCheck < 0 || StartPointerCheck == UInt16.MaxValue) {
                             noOtherError = true; //kein freier Eintrag -> aufhören
                         }

@@ -51,7 +51,8 @@ namespace ObeliskServer.Tests
         /// <summary>
         /// Runs of equal blocks below 3000 (inside a frame, up to its last block and across frame
         /// ends), then empty switching times from 3000 with consecutive pointers, broken now and
-        /// then by a used entry or a jump of the pointer. Blocks start at start + 10 * n.
+        /// then by a used entry (with the next pointer and end byte) or a jump of the pointer.
+        /// Blocks start at start + 10 * n.
         /// </summary>
         public static byte[] OptimizableImage(int start, bool onlyPrograms)
         {
@@ -69,15 +70,14 @@ namespace ObeliskServer.Tests
             int pointer = 0x0100;
             for (int b = start + (3000 - start + 9) / 10 * 10; b + 10 <= 11100; b += 10, block++)
             {
-                if (block % 37 == 0)
-                {
-                    continue;                      // used entry
-                }
                 if (block % 23 == 0)
                 {
                     pointer += 5;                  // not consecutive
                 }
-                Fill(image, b, 10, 0);
+                if (block % 37 != 0)
+                {
+                    Fill(image, b, 10, 0);         // else a used entry
+                }
                 int at = onlyPrograms ? 1 : 7;
                 image[b + at] = (byte)pointer;
                 image[b + at + 1] = (byte)(pointer >> 8);
