@@ -28,7 +28,7 @@ namespace ObeliskServer.Tests
         {
             using (ServerProcess server = new ServerProcess())
             {
-                Assert.Equal(new byte[] { 0x00, 0x03, 0x02, 0x04, 0x00 }, server.Send(0x00, 0x01, 0x02));
+                Assert.Equal(new byte[] { 0x00, 0x03, 0x02, 0x01, 0x00 }, server.Send(0x00, 0x01, 0x02));
             }
         }
 
@@ -50,7 +50,7 @@ namespace ObeliskServer.Tests
                 server.SendOnly(0x00, 0x01);
                 Thread.Sleep(300);
 
-                Assert.Equal(new byte[] { 0x00, 0x03, 0x02, 0x04, 0x00 }, server.Send(0x02));
+                Assert.Equal(new byte[] { 0x00, 0x03, 0x02, 0x01, 0x00 }, server.Send(0x02));
             }
         }
 
@@ -163,7 +163,7 @@ namespace ObeliskServer.Tests
                 Assert.Equal(new byte[] { 0xFF, 0xFE }, new[] { bytes[0], bytes[1] });
                 string text = Encoding.Unicode.GetString(bytes, 2, bytes.Length - 2);
                 Assert.Contains("Pfad zum Logfile : " + server.Home, text);
-                Assert.Contains("Falcon ist vorhanden. Version: v4.0.30319", text);
+                Assert.Contains("Falcon ist vorhanden. Version: 1.0.0.0", text);
                 Assert.False(server.Process.HasExited);
             }
             File.Delete(file);

@@ -58,13 +58,12 @@ namespace ObeliskServer.FalconInterface
                     throw new Exception("Keine Assemblyies vorhanden");
                 }
                 // Every matching assembly overwrites the version, so the last one in load order
-                // wins. ImageRuntimeVersion is the CLR version the image targets, not the
-                // assembly's own version.
+                // wins.
                 foreach (Assembly assembly in assemblies)
                 {
                     if (assembly.FullName.ToLower().Contains("eiba.interop.falcon"))
                     {
-                        falconVersion = assembly.ImageRuntimeVersion;
+                        falconVersion = assembly.GetName().Version.ToString();
                     }
                 }
 
@@ -138,11 +137,17 @@ namespace ObeliskServer.FalconInterface
                 {
                     // The device is logged off before the COM object is released, so the
                     // connection does not stay open on the bus side.
-                    this.propertyAccess.Connection.Mode = ConnectionMode.LogoffFromDevice;
-                    Marshal.ReleaseComObject(this.propertyAccess);
-                    // The field is cleared even when logoff fails part-way, because the catch only
-                    // logs. Callers can always test propertyAccess for null.
-                    this.propertyAccess = null;
+                    try
+                    {
+                        this.propertyAccess.Connection.Mode = ConnectionMode.LogoffFromDevice;
+                    }
+                    finally
+                    {
+                        // Released and cleared even when logoff fails; the catch below only
+                        // logs. Callers can test propertyAccess for null.
+                        Marshal.ReleaseComObject(this.propertyAccess);
+                        this.propertyAccess = null;
+                    }
                 }
             }
             catch(Exception Ex) { LogFile.LogString("Exception beim Schließen des Property-Access: " + Ex.Message, LogEntryType.Falcon); }

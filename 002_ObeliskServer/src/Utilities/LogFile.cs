@@ -151,17 +151,19 @@ namespace ObeliskServer.Utilities
         static string GetTimeStampString()
         {
             string stamp = "";
+            DateTime now = DateTime.Now;
 
-            stamp = DateTime.Now.ToShortDateString();
+            stamp = now.ToShortDateString();
             stamp += " ";
-            stamp += DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("d3");
+            stamp += now.ToLongTimeString() + "." + now.Millisecond.ToString("d3");
 
             return stamp;
         }
 
         static string GetOnlyTimeStampString()
         {
-            return DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("d3");
+            DateTime now = DateTime.Now;
+            return now.ToLongTimeString() + "." + now.Millisecond.ToString("d3");
         }
 
         public static void LogApplicationClosed()
