@@ -172,6 +172,11 @@ namespace ObeliskServer.Tests
             Assert.Equal(-1.0f, EibHelper.Eis5ToFloat(high, low), 3);
             EibHelper.DecimalToEis5(-1.0M, out high, out low);
             Assert.Equal(new byte[] { 0x87, 0x9C }, new[] { high, low });
+            // below one step of 0.01 a negative value is 0, not -20.48
+            EibHelper.FloatToEis5(-0.004f, out high, out low);
+            Assert.Equal(new byte[] { 0x00, 0x00 }, new[] { high, low });
+            EibHelper.DecimalToEis5(-0.004M, out high, out low);
+            Assert.Equal(new byte[] { 0x00, 0x00 }, new[] { high, low });
         }
 
         [Fact]

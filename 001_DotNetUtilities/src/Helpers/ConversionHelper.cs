@@ -37,13 +37,13 @@ namespace DotNetUtilities.Helpers
 
         /// <summary>
         /// Hex text for len bytes from offset. A len running past the end is cut to the list end. A
-        /// bad offset or negative len gives "".
+        /// bad offset or a len of 0 or less gives "".
         /// </summary>
         public static string BytesToString(List<byte> list, int offset, int len)
         {
             string str = "";
 
-            if ((list == null) || (list.Count == 0) || (offset >= list.Count) || (offset < 0) || (len < 0))
+            if ((list == null) || (list.Count == 0) || (offset >= list.Count) || (offset < 0) || (len <= 0))
             {
                 return "";
             }

@@ -256,7 +256,8 @@ namespace DotNetUtilities.Helpers
       // The cast truncates toward zero, so precision below one mantissa step is dropped, not
       // rounded.
       man = (ushort)(val);
-      if(neg)
+      // A magnitude that truncates to 0 is sent as 0, without the sign bit.
+      if(neg && man != 0)
       {
         // Two's complement of the magnitude; masking to 11 bits below keeps only the mantissa
         // field.
@@ -301,7 +302,7 @@ namespace DotNetUtilities.Helpers
       help = ex << 11;
 
       man = (ushort)(val);
-      if(neg)
+      if(neg && man != 0)
       {
         man = (ushort)(-man);
         help |= 0x8000;

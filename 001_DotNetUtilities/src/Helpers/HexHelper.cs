@@ -227,6 +227,12 @@ namespace DotNetUtilities.Helpers
                         value = b - 'a' + 10;
                     }
 
+                    // a digit above the fourth would pass 0xFFFF (and wrap the int sum)
+                    if (value != 0 && exp > 3)
+                    {
+                        throw new System.Exception("Overflow");
+                    }
+
                     u16 = u16 + value * (int)Math.Pow(16, exp++);
                 }
                 else

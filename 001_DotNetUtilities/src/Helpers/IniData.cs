@@ -16,10 +16,10 @@ namespace DotNetUtilities.Helpers {
     /// <param name="pathAndName">filename</param>
     public void Serialize(string pathAndName) {
       XmlSerializer serializer = new XmlSerializer(typeof(T));
-      StreamWriter file = new StreamWriter(pathAndName);
       // Serializes this with the serializer for T, so this must be an instance of T.
-      serializer.Serialize(file, this);
-      file.Close();
+      using(StreamWriter file = new StreamWriter(pathAndName)) {
+        serializer.Serialize(file, this);
+      }
     }
 
     /// <summary>
