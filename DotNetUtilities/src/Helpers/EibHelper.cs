@@ -214,7 +214,7 @@ namespace DotNetUtilities.Helpers
       float val = (float)man;
       val *= 0.01f;
 
-      float ret = val * FloatMath.Pow(2.0f,ex);
+      float ret = val * (float)Math.Pow(2.0f,ex);
       if(dim)
         ret *= -1.0f;
 
@@ -242,7 +242,7 @@ namespace DotNetUtilities.Helpers
       if(val < 0)
       {
         neg = true;
-        val = FloatMath.Abs(val);
+        val = Math.Abs(val);
       }
       // Halve until the mantissa fits 11 bits; e.g. 21.5 becomes 2150, then 1075 with exponent 1.
       for(ex = 0;ex < 15;ex++)
