@@ -34,7 +34,7 @@ namespace ObeliskServer
 
         protected int retryCounter;
 
-        protected StateMachineTimer timerAsyncFinsihed;
+        protected StateMachineTimer timerAsyncFinished;
 
 
 
@@ -119,7 +119,7 @@ namespace ObeliskServer
         }
         private void ReadPropertyAsyncFinished(IAsyncResult Result)
         {
-            // propData is replaced on every completion, so CheckProperyDataRx always sees the
+            // propData is replaced on every completion, so CheckPropertyDataRx always sees the
             // result of the last finished call. A missing PropertyData counts as a failure.
             propData = Result.AsyncState as PropertyData;
             if (propData != null && propData.success)
@@ -131,7 +131,7 @@ namespace ObeliskServer
                 this.IncTwo();
             }
 
-            this.timerAsyncFinsihed = new StateMachineTimer(); 
+            this.timerAsyncFinished = new StateMachineTimer(); 
             
         }
 
@@ -200,7 +200,7 @@ namespace ObeliskServer
                 this.IncTwo();
             }
 
-            this.timerAsyncFinsihed = new StateMachineTimer();
+            this.timerAsyncFinished = new StateMachineTimer();
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace ObeliskServer
         /// </summary>
         /// <param name="MinimumBytesReceived">Mindestanzahl empfangener Bytes</param>
         /// <returns>false: wenn fehler</returns>
-        protected bool CheckProperyDataRx(int MinimumBytesReceived)
+        protected bool CheckPropertyDataRx(int MinimumBytesReceived)
         {
             // Fails on too few bytes as well as on an unfinished or failed transfer. With no
             // completed call yet, propData is null and this returns false.

@@ -17,7 +17,7 @@ namespace ObeliskServer
         private const int RETRY_THEN_WITH_WAIT_TIMER = 64000;
         private const int WITH_WAIT_TIMER = 64010;
         private const int END = 65000;
-        private const int NO_PROPY_ACCESS = 65010;
+        private const int NO_PROPERTY_ACCESS = 65010;
         private const int LAN_MODE_ERROR = 65011;
         private const int BLOCK_ERROR = 65012;
         private const int CLOSE_ACCESS = 65100;
@@ -142,7 +142,7 @@ namespace ObeliskServer
         }
 
         /// <summary>
-        /// Consumes one retry first. When the retries are used up, the run ends in NO_PROPY_ACCESS
+        /// Consumes one retry first. When the retries are used up, the run ends in NO_PROPERTY_ACCESS
         /// instead of waiting.
         /// </summary>
         private void GotoRetryThenWithWaitTimer(int ReturnState)
@@ -179,7 +179,7 @@ namespace ObeliskServer
                 case 13:
                     // A reply of at least one byte with value 0 means the device is idle. Anything
                     // else triggers All Stop and restarts at BEGIN afterwards.
-                    if (this.CheckProperyDataRx(1))
+                    if (this.CheckPropertyDataRx(1))
                     {
                         if (this.propData.returnData[0] == 0)
                         {
@@ -243,7 +243,7 @@ namespace ObeliskServer
                     return;
 
                 case 33:
-                    if (this.CheckProperyDataRx(1))
+                    if (this.CheckPropertyDataRx(1))
                     {
                         this.Set(40);
                     }
@@ -325,7 +325,7 @@ namespace ObeliskServer
                     return;
 
                 case 113:
-                    if (this.CheckProperyDataRx(1))
+                    if (this.CheckPropertyDataRx(1))
                     {
                         this.Set(118);
                     }
@@ -378,7 +378,7 @@ namespace ObeliskServer
                     // The reply must carry 6 bytes: status, area, big-endian start address and
                     // big-endian length. For example, 0x00,0x10 as start gives 16 and 0x01,0x00 as
                     // length gives 256.
-                    if (this.CheckProperyDataRx(6))
+                    if (this.CheckPropertyDataRx(6))
                     {
                         this.blockArea = this.propData.returnData[1];
                         this.startAdressInBlock = this.propData.returnData[2] * 256 + this.propData.returnData[3];
@@ -388,7 +388,7 @@ namespace ObeliskServer
                         if (this.startAdressInBlock + this.bytesInBlock > this.obeliskData.data.Length)
                         {
                             this.LogIfEnabled("Blockgrenzen außerhalb des Datenpuffers. Übertragung wird abgebrochen");
-                            this.Set(NO_PROPY_ACCESS);
+                            this.Set(NO_PROPERTY_ACCESS);
                             return;
                         }
                         // Storage data starts at index 1 for area 0 and at index 51 for area 1.
@@ -405,7 +405,7 @@ namespace ObeliskServer
                     }
                     else
                     {
-                        this.Set(NO_PROPY_ACCESS);                        
+                        this.Set(NO_PROPERTY_ACCESS);                        
                     }
                     return;
 
@@ -421,7 +421,7 @@ namespace ObeliskServer
                 case 133:
                     // Every storage read must return at least 10 bytes, even for the final short
                     // chunk.
-                    if (this.CheckProperyDataRx(10))
+                    if (this.CheckPropertyDataRx(10))
                     {
                         this.Set(140);
                     }
@@ -471,7 +471,7 @@ namespace ObeliskServer
                     }
                     else if(this.indexCount > 100)
                     {
-                        this.Set(NO_PROPY_ACCESS);
+                        this.Set(NO_PROPERTY_ACCESS);
                     }
                     else
                     {
@@ -542,7 +542,7 @@ namespace ObeliskServer
                     return;
 
                 case ALL_STOP_READ_MODE + 3:
-                    if (this.CheckProperyDataRx(1))
+                    if (this.CheckPropertyDataRx(1))
                     {
                         if (this.propData.returnData[0] == 0)
                         {
@@ -575,7 +575,7 @@ namespace ObeliskServer
                     if (this.IncRetries())
                     {
                         this.LogIfEnabled("Retry-Zähler abgelaufen. State-Machine wird beendet");
-                        this.Set(NO_PROPY_ACCESS);
+                        this.Set(NO_PROPERTY_ACCESS);
                     }
                     else
                     {
@@ -592,9 +592,9 @@ namespace ObeliskServer
                 case WITH_WAIT_TIMER + 1:
                     // Either the async-finished timer or the local timer returning to
                     // waitReturnState ends the wait, whichever elapses first.
-                    if (this.timerAsyncFinsihed != null)
+                    if (this.timerAsyncFinished != null)
                     {
-                        if (this.timerAsyncFinsihed.Elapsed(this.obeliskData.PropertyInterval))
+                        if (this.timerAsyncFinished.Elapsed(this.obeliskData.PropertyInterval))
                         {
                             this.Set(this.waitReturnState);
                         }
@@ -613,7 +613,7 @@ namespace ObeliskServer
                     this.Set(CLOSE_ACCESS);
                     return;
 
-                case NO_PROPY_ACCESS:
+                case NO_PROPERTY_ACCESS:
                     this.errorCode = ErrorCodesRead.NoPropertyAccess;
                     this.Set(CLOSE_ACCESS);
                     return;

@@ -318,7 +318,7 @@ namespace ObeliskServer {
                     this.ReadPropertyAsync(161);
                     break;
                 case 13: // Antwort erwarten
-                    if (this.CheckProperyDataRx(1)) {
+                    if (this.CheckPropertyDataRx(1)) {
                         if (this.propData.returnData[0] == 0) {
                             this.LogIfEnabled("Jahresuhr ist im Idle -> Weiter");
                             this.GotoWithWaitTimer(20);
@@ -373,7 +373,7 @@ namespace ObeliskServer {
                     this.ReadPropertyAsync(161);
                     break;
                 case 33:
-                    if (this.CheckProperyDataRx(1)) {
+                    if (this.CheckPropertyDataRx(1)) {
                         this.Set(38);
                     }
                         // Falls Property-Zugriff gestört, warten bis Datensatz mit gültigen Werten auftaucht
@@ -572,7 +572,7 @@ namespace ObeliskServer {
                 case 173: // Antwort erwarten
                     // Property 162 must return two bytes here. Anything shorter keeps the loop
                     // polling until the 25 s limit.
-                    if (this.CheckProperyDataRx(2)) {
+                    if (this.CheckPropertyDataRx(2)) {
                         this.Set(178);
                         break;
                     }
@@ -655,7 +655,7 @@ namespace ObeliskServer {
                     this.ReadPropertyAsync(161);
                     break;
                 case 193: // Antwort erwarten
-                    if (this.CheckProperyDataRx(1)) {
+                    if (this.CheckPropertyDataRx(1)) {
                         this.Set(199);
                     }
                         // Falls Property-Zugriff gestört, warten bis Datensatz mit gültigen Werten auftaucht
@@ -725,7 +725,7 @@ namespace ObeliskServer {
                     this.ReadPropertyAsync(161);
                     break;
                 case 223: // Antwort erwarten
-                    if (this.CheckProperyDataRx(1)) {
+                    if (this.CheckPropertyDataRx(1)) {
                         this.Set(228);
                     }
                         // Falls Property-Zugriff gestört, warten bis Datensatz mit gültigen Werten auftaucht
@@ -844,7 +844,7 @@ namespace ObeliskServer {
                     this.ReadPropertyAsync(161);
                     break;
                 case 313: // Antwort erwarten
-                    if (this.CheckProperyDataRx(1)) {
+                    if (this.CheckPropertyDataRx(1)) {
                         this.Set(318);
                     }
                         // Falls Property-Zugriff gestört, warten bis Datensatz mit gültigen Werten auftaucht
@@ -915,7 +915,7 @@ namespace ObeliskServer {
                     this.ReadPropertyAsync(161);
                     break;
                 case 10013: // Antwort erwarten
-                    if (this.CheckProperyDataRx(1)) {
+                    if (this.CheckPropertyDataRx(1)) {
                         if (this.propData.returnData[0] == 0) {
                             // Returns to the state saved by Set(10000, x). That is 20 before the
                             // transfer and 65000 after it.
@@ -958,7 +958,7 @@ namespace ObeliskServer {
                     // The wait ends early if the asynchronous timer has already run for
                     // PropertyInterval. Otherwise timer1 decides. Both checks may call Set in the
                     // same step.
-                    if (this.timerAsyncFinsihed != null && this.timerAsyncFinsihed.Elapsed((long)this.obeliskData.PropertyInterval)) {
+                    if (this.timerAsyncFinished != null && this.timerAsyncFinished.Elapsed((long)this.obeliskData.PropertyInterval)) {
                         this.Set(this.waitReturnState);
                     }
                     if (this.timer1.Elapsed((long)this.obeliskData.PropertyInterval)) {

@@ -27,7 +27,7 @@ namespace ObeliskServer.Tests
             public bool Check(int minimumBytes, PropertyData data)
             {
                 propData = data;
-                return CheckProperyDataRx(minimumBytes);
+                return CheckPropertyDataRx(minimumBytes);
             }
         }
 
@@ -123,7 +123,7 @@ namespace ObeliskServer.Tests
         }
 
         [Fact]
-        public void CheckProperyDataRx_NeedsEnoughBytesOfAFinishedSuccessfulTransfer()
+        public void CheckPropertyDataRx_NeedsEnoughBytesOfAFinishedSuccessfulTransfer()
         {
             Machine machine = new Machine();
 
