@@ -65,7 +65,7 @@ namespace DotNetUtilities.Helpers
         /// </summary>
         public static UInt32 SerialStringToUInt32(string str)
         {
-            UInt32 u16 = 0;
+            UInt32 u32 = 0;
             UInt32 value;
             UInt32 exp = 0;
             if (str.Length < 1)
@@ -95,7 +95,7 @@ namespace DotNetUtilities.Helpers
                         value = (UInt32)(b - 'a' + 10);
                     }
 
-                    u16 = u16 + value * (UInt32)Math.Pow(16, exp++);
+                    u32 = u32 + value * (UInt32)Math.Pow(16, exp++);
                 }
                 else
                 {
@@ -103,7 +103,7 @@ namespace DotNetUtilities.Helpers
                 }
             }
 
-            return (UInt32)u16; // value will always be small enough at that point
+            return u32;
         }
 
         /// <summary>
@@ -159,7 +159,7 @@ namespace DotNetUtilities.Helpers
         /// </summary>
         public static UInt32 StringToUInt32(string str)
         {
-            int u16 = 0;
+            int u32 = 0;
             int value;
             int exp = 0;
             if (str.Length < 1)
@@ -185,7 +185,7 @@ namespace DotNetUtilities.Helpers
                         value = b - 'a' + 10;
                     }
 
-                    u16 = u16 + value * (int)Math.Pow(16, exp++);
+                    u32 = u32 + value * (int)Math.Pow(16, exp++);
                 }
                 else
                 {
@@ -193,7 +193,7 @@ namespace DotNetUtilities.Helpers
                 }
             }
 
-            return (UInt32)u16;
+            return (UInt32)u32;
         }
 
         /// <summary>

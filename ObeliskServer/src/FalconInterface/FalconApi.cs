@@ -390,9 +390,9 @@ namespace ObeliskServer.FalconInterface
         /// to left. An empty string after this gives 0 with a true result. Any other character,
         /// including inner spaces, returns false. Long inputs can overflow int.
         /// </summary>
-        public static bool HexStringToInt(string s, out int value8Bit)
+        public static bool HexStringToInt(string s, out int value)
         {
-            value8Bit = 0;
+            value = 0;
             s = s.Replace("0x", "").ToLower().Trim();
 
             int power = 0;
@@ -417,7 +417,7 @@ namespace ObeliskServer.FalconInterface
                 power++;
             }
 
-            value8Bit = result;
+            value = result;
             return true;
 
         }
