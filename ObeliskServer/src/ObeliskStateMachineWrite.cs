@@ -315,7 +315,7 @@ namespace ObeliskServer {
                     this.LogIfEnabled("Status der Uhr lesen");
                     // Property 161 holds the clock's transfer status: 0 idle, 1 PrepareWrite, 2
                     // LAN mode, 0x10 transferring, 0x11 error, 0x12 block done, 0x14 last block.
-                    this.ReadPropertyAsync(161);
+                    this.ReadPropertyAsync(PropId_KnxPc);
                     break;
                 case 13: // Antwort erwarten
                     if (this.CheckPropertyDataRx(1)) {
@@ -349,8 +349,8 @@ namespace ObeliskServer {
                     this.LogIfEnabled("\"PrepareWrite\" wurde gesendet");
                     // The second byte of PrepareWrite chooses a full image (0) or programs only
                     // (1). It must match the 2816 start offset chosen in state 100.
-                    if (!this.OnlyPrograms) this.WritePropertyAsync(162, new[] { (byte)1, (byte)0 });
-                    else this.WritePropertyAsync(162, new[] { (byte)1, (byte)1 });
+                    if (!this.OnlyPrograms) this.WritePropertyAsync(PropId_PcKnx, new[] { (byte)1, (byte)0 });
+                    else this.WritePropertyAsync(PropId_PcKnx, new[] { (byte)1, (byte)1 });
                     break;
                 case 23: // Warten auf Send
                     this.GotoWithWaitTimer(30);
@@ -370,7 +370,7 @@ namespace ObeliskServer {
                     break;
                 case 31: // Wartezeit abgelaufen -> Statusabfrage
                     this.LogIfEnabled("Lese Antwort auf \"PrepareWrite\"");
-                    this.ReadPropertyAsync(161);
+                    this.ReadPropertyAsync(PropId_KnxPc);
                     break;
                 case 33:
                     if (this.CheckPropertyDataRx(1)) {
@@ -425,7 +425,7 @@ namespace ObeliskServer {
                     // "Transmitting Data" ausgeben
                     this.LogIfEnabled("\"Transmitting Data\" wurde gesendet");
                     // Command 2 switches the clock into receiving data blocks.
-                    this.WritePropertyAsync(162, new[] { (byte)2 });
+                    this.WritePropertyAsync(PropId_PcKnx, new[] { (byte)2 });
                     break;
                 case 93:
                     this.Set(100);
@@ -527,7 +527,7 @@ namespace ObeliskServer {
                     // Special command 2/1 fills indexCount blocks starting at indexStart with a
                     // single value. Every field is cast to one byte, so indexStart must stay at or
                     // below 100.
-                    this.WritePropertyAsync(162, new[] { (byte)2, (byte)1, (byte)this.indexStart, (byte)this.indexCount, this.specialBlockValue });
+                    this.WritePropertyAsync(PropId_PcKnx, new[] { (byte)2, (byte)1, (byte)this.indexStart, (byte)this.indexCount, this.specialBlockValue });
                     break;
                 case 154:
                     this.GotoWithWaitTimer(170);
@@ -549,7 +549,7 @@ namespace ObeliskServer {
                     // Special command 2/2 marks schaltzeitCount empty switching times. The start
                     // pointer is sent high byte first, even though the image stores it low byte
                     // first.
-                    this.WritePropertyAsync(162, new[] { (byte)2, (byte)2, (byte)this.indexStart, (byte)(this.startPointer >> 8), (byte)(this.startPointer), this.schaltzeitCount });
+                    this.WritePropertyAsync(PropId_PcKnx, new[] { (byte)2, (byte)2, (byte)this.indexStart, (byte)(this.startPointer >> 8), (byte)(this.startPointer), this.schaltzeitCount });
                     break;
                 case 164:
                     this.GotoWithWaitTimer(170);
@@ -567,7 +567,7 @@ namespace ObeliskServer {
                     this.IncOne();
                     break;
                 case 171: // Wartezeit abgelaufen -> Statusabfrage
-                    this.ReadPropertyAsync(162);
+                    this.ReadPropertyAsync(PropId_PcKnx);
                     break;
                 case 173: // Antwort erwarten
                     // Property 162 must return two bytes here. Anything shorter keeps the loop
@@ -600,7 +600,7 @@ namespace ObeliskServer {
                         this.blockCtr += this.indexCount; // 0..49
                         // Checked with >= because a special command can step past block 49. Any
                         // blocks beyond 50 are then never sent as single blocks.
-                        if (this.blockCtr >= 50) {
+                        if (this.blockCtr >= nominalBlocks) {
                             this.GotoWithWaitTimer(190);
                         }
                         else {
@@ -622,7 +622,7 @@ namespace ObeliskServer {
                         + ", Byte-Counter: " + this.byteCtr.ToString());
                     // Property 160 takes one 10-byte block at propIndex, which runs 1..50 in area
                     // 0 and 51..100 in area 1.
-                    this.WritePropertyAsync(160, this.propIndex, this.block);
+                    this.WritePropertyAsync(PropId_Data, this.propIndex, this.block);
                     break;
                 case 183:
                     // Counted only after the write succeeds, so a retried block is not counted
@@ -640,7 +640,7 @@ namespace ObeliskServer {
                     this.byteCtr += 10;
                     this.propIndex++;
                     this.blockCtr++; // 0..49
-                    if (this.blockCtr >= 50) {
+                    if (this.blockCtr >= nominalBlocks) {
                         this.GotoWithWaitTimer(190);
                     }
                     else {
@@ -652,7 +652,7 @@ namespace ObeliskServer {
                     break;
                 case 191: // Status lesen
                     this.LogIfEnabled("Lese Transmit-Status von der Uhr");
-                    this.ReadPropertyAsync(161);
+                    this.ReadPropertyAsync(PropId_KnxPc);
                     break;
                 case 193: // Antwort erwarten
                     if (this.CheckPropertyDataRx(1)) {
@@ -706,7 +706,7 @@ namespace ObeliskServer {
                     break;
                 case 211: // Special Command senden: Data Ready
                     this.LogIfEnabled("Senden von Data Ready zur Uhr. Start-Byte: " + this.byteCtrStart.ToString() + ", Anzahl Bytes: " + this.transmitCountBytes.ToString());
-                    this.WritePropertyAsync(162, this.block);
+                    this.WritePropertyAsync(PropId_PcKnx, this.block);
                     break;
                 case 213:
                     this.GotoWithWaitTimer(220);
@@ -722,7 +722,7 @@ namespace ObeliskServer {
                     break;
                 case 221: // Status lesen
                     this.LogIfEnabled("Lese Status der Uhr");
-                    this.ReadPropertyAsync(161);
+                    this.ReadPropertyAsync(PropId_KnxPc);
                     break;
                 case 223: // Antwort erwarten
                     if (this.CheckPropertyDataRx(1)) {
@@ -805,7 +805,7 @@ namespace ObeliskServer {
                     this.LogIfEnabled("\"Transmitting Data\" wurde gesendet");
                     // "Transmitting Data" is sent again before each further frame, and the block
                     // loop then starts again at state 150.
-                    this.WritePropertyAsync(162, new[] { (byte)2 });
+                    this.WritePropertyAsync(PropId_PcKnx, new[] { (byte)2 });
                     break;
                 case 243:
                     this.Set(150);
@@ -822,7 +822,7 @@ namespace ObeliskServer {
                 case 301: // Send Data Transmit finished to Obelisk
                     this.LogIfEnabled("\"Transmission finished\" an die Uhr senden");
                     // Command 5 ends the transfer, and the clock then stores the data.
-                    this.WritePropertyAsync(162, new[] { (byte)5 });
+                    this.WritePropertyAsync(PropId_PcKnx, new[] { (byte)5 });
                     break;
                 case 303:
                     this.Set(310);
@@ -841,7 +841,7 @@ namespace ObeliskServer {
                     break;
                 case 311: // Wartezeit abgelaufen -> Statusabfrage
                     this.LogIfEnabled("Lese Status der Uhr");
-                    this.ReadPropertyAsync(161);
+                    this.ReadPropertyAsync(PropId_KnxPc);
                     break;
                 case 313: // Antwort erwarten
                     if (this.CheckPropertyDataRx(1)) {
@@ -897,7 +897,7 @@ namespace ObeliskServer {
                     this.LogIfEnabled("\"AllStop\" gesendet");
                     // Command 4 ("All Stop") is used both before the transfer and after it ends
                     // successfully.
-                    this.WritePropertyAsync(162, new[] { (byte)4 });
+                    this.WritePropertyAsync(PropId_PcKnx, new[] { (byte)4 });
                     break;
                 case 10003:
                     this.GotoWithWaitTimer(10010);
@@ -912,7 +912,7 @@ namespace ObeliskServer {
                     break;
                 case 10011: // Wartezeit abgelaufen -> Statusabfrage
                     this.LogIfEnabled("Status der Uhr lesen");
-                    this.ReadPropertyAsync(161);
+                    this.ReadPropertyAsync(PropId_KnxPc);
                     break;
                 case 10013: // Antwort erwarten
                     if (this.CheckPropertyDataRx(1)) {
@@ -1048,7 +1048,7 @@ namespace ObeliskServer {
 
             // The loop does not cross the end of the 50-block frame, since one command can only
             // address blocks in a single area.
-            for (int i = ActualBlockCtr; i < 50; i++) {
+            for (int i = ActualBlockCtr; i < nominalBlocks; i++) {
                 byte[] block = this.CreateNextBlock(ActualByteCtr);
                 if (this.CheckBlockForSameByte(block, CheckValue)) {
                     Count++;
