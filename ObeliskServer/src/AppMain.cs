@@ -245,8 +245,7 @@ namespace ObeliskServer
             
             if (clientBytes.Length < 16)
             {
-                int dbgint = clientBytes.Length;
-                LogFile.LogString(dbgint.ToString() + " Bytes vom Client empfangen: " + ConversionHelper.BytesToHexString(clientBytes),
+                LogFile.LogString(clientBytes.Length.ToString() + " Bytes vom Client empfangen: " + ConversionHelper.BytesToHexString(clientBytes),
                 LogEntryType.Socket);
             }
             else if (clientBytes.Length == 16390)
@@ -391,7 +390,7 @@ namespace ObeliskServer
                             rxData[3],              // Normal oder Broadcast-Message-Flag
                             new byte[] { rxData[6], rxData[7], rxData[8] },        // Zieladresse: Pysikalische Adresse des Obelisk-Adt
                             sendBytes,              // Datenbuffer
-                            (ushort)((ushort)(rxData[4] << 8) | (ushort)rxData[5]));        // Wiederholungszeit
+                            (ushort)((rxData[4] << 8) | rxData[5]));        // Wiederholungszeit
 
                         try
                         {
@@ -469,7 +468,7 @@ namespace ObeliskServer
                         dataLastRead = new ObeliskData(
                             rxData[3],              // Normal oder Broadcast-Message-Flag
                             new byte[] { rxData[6], rxData[7], rxData[8] },        // Zieladresse: Pysikalische Adresse des Obelisk-Adt
-                            (ushort)((ushort)(rxData[4] << 8) | (ushort)rxData[5]));        // Wiederholungszeit
+                            (ushort)((rxData[4] << 8) | rxData[5]));        // Wiederholungszeit
 
                         smDataRead.Start(dataLastRead);
                         LogFile.LogString("State-Machine \"Daten lesen\" wurde gestartet.");

@@ -73,7 +73,7 @@ namespace ObeliskServer
         }
 
 
-        public virtual new void StateMachine() { }
+        public virtual void StateMachine() { }
 
         protected void SetRetryCount(int Retries)
         {

@@ -74,7 +74,7 @@ namespace ObeliskServer
             // against this length in state 120.
             this.obeliskData.data = new byte[16384];
             // Bit 0 of flags switches state-machine logging on.
-            this.LogStateMachine = (this.obeliskData.flags & 0x01) == 0 ? false : true;
+            this.LogStateMachine = (this.obeliskData.flags & 0x01) != 0;
 
             this.bytesRead = 0;
             if (this.OnlyTesting)

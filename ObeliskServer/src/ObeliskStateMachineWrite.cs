@@ -695,10 +695,10 @@ namespace ObeliskServer {
                     this.block[1] = (byte)this.blockArea;
                     // transmitAdress starts at 0 even in programs-only mode. It therefore counts
                     // offsets from the start of the send, not from 2816.
-                    this.block[2] = (byte)(((ushort)this.transmitAdress) >> 8);
-                    this.block[3] = (byte)(((ushort)this.transmitAdress) & 255);
-                    this.block[4] = (byte)(((ushort)this.transmitCountBytes) >> 8);
-                    this.block[5] = (byte)(((ushort)this.transmitCountBytes) & 255);
+                    this.block[2] = (byte)(this.transmitAdress >> 8);
+                    this.block[3] = (byte)(this.transmitAdress & 255);
+                    this.block[4] = (byte)(this.transmitCountBytes >> 8);
+                    this.block[5] = (byte)(this.transmitCountBytes & 255);
                     this.Set(210);
                     break;
                 case 210: // Retry-Zählerwert setzen, um Special Command zu senden
@@ -958,10 +958,10 @@ namespace ObeliskServer {
                     // The wait ends early if the asynchronous timer has already run for
                     // PropertyInterval. Otherwise timer1 decides. Both checks may call Set in the
                     // same step.
-                    if (this.timerAsyncFinished != null && this.timerAsyncFinished.Elapsed((long)this.obeliskData.PropertyInterval)) {
+                    if (this.timerAsyncFinished != null && this.timerAsyncFinished.Elapsed(this.obeliskData.PropertyInterval)) {
                         this.Set(this.waitReturnState);
                     }
-                    if (this.timer1.Elapsed((long)this.obeliskData.PropertyInterval)) {
+                    if (this.timer1.Elapsed(this.obeliskData.PropertyInterval)) {
                         this.Set(this.waitReturnState);
                     }
                     break;

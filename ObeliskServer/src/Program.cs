@@ -131,7 +131,7 @@ namespace ObeliskServer
             }
             // "showinfo" matches case-insensitively with spaces removed. An optional next argument
             // names the output file.
-            if (args[1].ToString().ToLower().Replace(" ", "") == "showinfo")
+            if (args[1].ToLower().Replace(" ", "") == "showinfo")
             {
 
                 clArgs.showInfo = true;

@@ -10,7 +10,7 @@ namespace ObeliskServer.Falcon
         /// <summary>
         /// Undefined
         /// </summary>
-        PT_UNDEFINED = (0 - 1),
+        PT_UNDEFINED = -1,
         /// <summary>
         /// Controlword
         /// </summary>
