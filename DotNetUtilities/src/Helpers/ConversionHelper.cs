@@ -22,11 +22,7 @@ namespace DotNetUtilities.Helpers
                 return "";
             }
 
-            {
-                byte val;
-                val = list[0];
-                str = val.ToString("X2");
-            }
+            str = list[0].ToString("X2");
 
             for (int i = 1; i < list.Count; i++)
             {
@@ -53,11 +49,7 @@ namespace DotNetUtilities.Helpers
                 len = list.Count - offset;
             }
 
-            {
-                byte val;
-                val = list[offset];
-                str = val.ToString("X2");
-            }
+            str = list[offset].ToString("X2");
 
             for (int i = offset + 1; i < (offset + len); i++)
             {
@@ -84,11 +76,7 @@ namespace DotNetUtilities.Helpers
                 return "";
             }
 
-            {
-                byte val;
-                val = data[0];
-                str = prefix + val.ToString("X2");
-            }
+            str = prefix + data[0].ToString("X2");
 
             for (int i = 1; i < data.Length; i++)
             {
@@ -141,27 +129,16 @@ namespace DotNetUtilities.Helpers
         /// </summary>
         public static UInt16 HiLoToUInt16(Byte hi, Byte lo)
         {
-            UInt16 Res;
-
-            Res = (UInt16)(((hi * 0x100) + lo));
-
-            return Res;
+            return (UInt16)((hi * 0x100) + lo);
         }
 
         public static int HiLoToInt(Byte hi, Byte lo)
         {
-            int Res;
-
-            Res = ((hi * 0x100) + lo);
-
-            return Res;
+            return (hi * 0x100) + lo;
         }
 
         public static void UInt16ToHiLo(UInt16 value, out Byte hi, out Byte lo)
         {
-            hi = new byte();
-            lo = new byte();
-
             hi = (byte)((value >> 8));
             lo = (byte)(value & 0xFF);
         }
@@ -242,11 +219,9 @@ namespace DotNetUtilities.Helpers
         /// </summary>
         public static unsafe UInt32 FloatToUInt32(float f)
         {
-            UInt32 i;
             float* pf = &f;
             UInt32* pi = (UInt32*)pf;
-            i = *pi;
-            return i;
+            return *pi;
         }
 
         /// <summary>
@@ -254,11 +229,9 @@ namespace DotNetUtilities.Helpers
         /// </summary>
         public static unsafe float UInt32ToFloat(UInt32 h)
         {
-            float f;
             UInt32* pi = &h;
             float* pf = (float*)pi;
-            f = *pf;
-            return f;
+            return *pf;
         }
 
         /// <summary>
